@@ -7,6 +7,8 @@ namespace SophiaManager.Models
 {
     public class FlipbackResult
     {
+        public const byte MOTOR_COUNT = FlipbackMotorConstants.MOTOR_READING_CAPACITY;
+
         public SystemSophiaResponse Status { get; }
 
         public List<FlipbackMotorReading> MotorReadings { get; private set; }
