@@ -422,13 +422,17 @@ namespace SophiaManager.Devices
 
         public void Close()
         {
-            // Closing an unopened or already closed controller is a no-op.
-            if (_uart is null || !_uart.IsOpen)
+            // Closing an unopened controller is a no-op; a port that dropped on its own is still
+            // released and the controller marked disconnected, so it can be opened again.
+            if (_uart is null)
             {
                 return;
             }
 
-            _uart.Close();
+            if (_uart.IsOpen)
+            {
+                _uart.Close();
+            }
             _uart.Dispose();
             _isConnected = false;
         }
