@@ -85,10 +85,10 @@ namespace SophiaManager.Tests
         /// </summary>
         private static (int motorsCount, int readTimeout) GetFlipbackParameters(StepExecutionInput paramList)
         {
-            int motorsCount = paramList.GetStepParameterValueOrDefault("MotorsCount", 6);
+            int motorsCount = paramList.GetStepParameterValueOrDefault<int>("MotorsCount", FlipbackResult.MOTOR_COUNT);
             int readTimeout = paramList.GetStepParameterValueOrDefault("ReadTimeout", 33);
 
-            if (motorsCount < 1 || motorsCount > 6)
+            if (motorsCount < 1 || motorsCount > FlipbackResult.MOTOR_COUNT)
             {
                 throw new InvalidOperationException($"Motors count should be in range [1, 6]. Intended count: {motorsCount}");
             }
