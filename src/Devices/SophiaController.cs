@@ -449,9 +449,8 @@ namespace SophiaManager.Devices
             FlipbackResult? lastResult = null;
             SystemSophiaResponse currentStatus = SystemSophiaResponse.Timeout;
 
-            int index = 0;
             // Up to five start attempts; exceptions are logged and count as a failed attempt.
-            for (; index < _flipbackStartRetries; index++)
+            for (int index = 0; index < _flipbackStartRetries; index++)
             {
                 // First start the flip back for getting readings
                 try
