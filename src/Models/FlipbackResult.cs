@@ -13,7 +13,7 @@ namespace SophiaManager.Models
 
         public List<FlipbackMotorReading> MotorReadings { get; private set; }
 
-        public FlipbackResult(SystemSophiaResponse response, IEnumerable<FlipbackMotorReading> motorReadings = null)
+        public FlipbackResult(SystemSophiaResponse response, IEnumerable<FlipbackMotorReading>? motorReadings = null)
         {
             Status = response;
             MotorReadings = motorReadings?.ToList();
