@@ -13,7 +13,7 @@ using Xunit;
 namespace SophiaManager.Tests
 {
     /// <summary>
-    /// Jobs 1 to 3 through the example's host path.
+    /// The flipback step, the device service and the descriptor, through the example's host path.
     /// </summary>
     public class HostTests
     {
